@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
@@ -44,10 +45,15 @@ namespace Tests
 
         private UploadResult Post(string user, string pass, byte[] picture, string comment)
         {
-            string file = Path.Combine(service.Folder, "upload.jpg");
-            File.WriteAllBytes(file, picture);
             PluginBase plugin = new HatenaFotolifePlugin();
             plugin.Setting = new[] { new PluginSettingEntry("User", user), new PluginSettingEntry("Pass", pass) };
+            return Post(plugin, picture, comment);
+        }
+
+        private UploadResult Post(PluginBase plugin, byte[] picture, string comment)
+        {
+            string file = Path.Combine(service.Folder, "upload.jpg");
+            File.WriteAllBytes(file, picture);
             UploadResult result = plugin.PostPicture(file, comment, "\"35.68\"", "\"139.76\"", new bool[0]);
             File.Delete(file);
             return result;
@@ -78,6 +84,57 @@ namespace Tests
             UploadResult result = Post(user, pass, new byte[] { 1, 2, 3 }, "c");
             Assert.False(result.Success);
             Assert.Equal(message, result.Content);
+        }
+
+        [Fact]
+        public void PostAfterASuccessThatGetsNoResponseFails()
+        {
+            PluginBase plugin = new HatenaFotolifePlugin();
+            plugin.Setting = new[] { new PluginSettingEntry("User", "alice"), new PluginSettingEntry("Pass", "secret") };
+            Assert.True(Post(plugin, new byte[] { 1, 2, 3 }, "first").Success);
+
+            // This listener reads the second post, then closes the connection with no HTTP response.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 18092);
+            silent.Start();
+            silent.BeginAcceptTcpClient(async =>
+            {
+                using (TcpClient client = silent.EndAcceptTcpClient(async))
+                {
+                    string received = string.Empty;
+                    while (!received.EndsWith("</entry>"))
+                    {
+                        received += (char)client.GetStream().ReadByte();
+                    }
+                }
+            }, null);
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18092/");
+            try
+            {
+                UploadResult result = Post(plugin, new byte[] { 1, 2, 3 }, "second");
+                Assert.False(result.Success);
+                Assert.Equal(string.Empty, result.Content);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void PostCompletesOnlyAfterPostFinishedHasRun()
+        {
+            XmlDocument entry = new XmlDocument();
+            entry.LoadXml("<entry xmlns=\"http://purl.org/atom/ns#\"><title>t</title><content mode=\"base64\">AQID</content></entry>");
+            AtomResponse response = null;
+            Atom atom = new Atom("http://f.hatena.ne.jp/atom/post");
+            // A handler that takes a while, as a slow response body does in Atom's own callback.
+            atom.PostFinished += r => { Thread.Sleep(500); response = r; };
+            IAsyncResult result = atom.Post(entry, "alice", "secret", null);
+
+            Assert.True(SpinWait.SpinUntil(() => result.IsCompleted, 30000));
+            Assert.NotNull(response);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -7,8 +8,27 @@ using Xunit;
 
 namespace Tests
 {
-    public class WsseTests
+    public class WsseTests : IDisposable
     {
+        private readonly string zone = Environment.GetEnvironmentVariable("TZ");
+
+        // A local zone other than UTC, so that local time passed off as UTC shows in Created.
+        public WsseTests()
+        {
+            SetZone("Asia/Tokyo");
+        }
+
+        public void Dispose()
+        {
+            SetZone(zone);
+        }
+
+        private static void SetZone(string name)
+        {
+            Environment.SetEnvironmentVariable("TZ", name);
+            TimeZoneInfo.ClearCachedData();
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -31,6 +51,8 @@ namespace Tests
                 nonceB.CopyTo(all, 0);
                 rest.CopyTo(all, nonceB.Length);
                 Assert.Equal(Convert.ToBase64String(SHA1.Create().ComputeHash(all)), match.Groups[1].Value);
+                DateTime created = DateTime.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                Assert.InRange(created, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             }
         }
     }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 namespace AtomPhotoUploader
 {
@@ -42,7 +43,7 @@ namespace AtomPhotoUploader
 		{
 			string wsseHeaderFmt = "UsernameToken Username=\"{0}\", PasswordDigest=\"{1}\", Nonce=\"{2}\", Created=\"{3}\"";
 
-			string created = DateTime.Now.ToString("u").Replace(' ', 'T');
+			string created = DateTime.UtcNow.ToString("u").Replace(' ', 'T');
 			byte[] createdB = Encoding.UTF8.GetBytes(created);
 			byte[] passB = Encoding.UTF8.GetBytes(password);
 
@@ -81,8 +82,8 @@ namespace AtomPhotoUploader
 			reqs.Close();
 
 			// Request and user data travel in AsyncState as a two-element array that PostCallback
-			// unpacks.
-			return req.BeginGetResponse(new AsyncCallback(PostCallback), new object[2] { req, userdata });
+			// unpacks. The returned result completes only after PostCallback has run.
+			return Task.Factory.FromAsync(req.BeginGetResponse, PostCallback, new object[2] { req, userdata });
 		}
 
 		private void PostCallback(IAsyncResult async)

@@ -88,6 +88,8 @@ namespace CyriNo.Imadoko.HatenaFotolife
 
             AtomPhotoUploader.Atom atom = new global::AtomPhotoUploader.Atom(PostUri);
 			atom.PostFinished += new AtomPhotoUploader.PostFinishedDelegate(atom_PostFinished);
+			// A response left from an earlier post must not stand for this one.
+			response = null;
 
 			// Credentials come from the "User" and "Pass" entries written by the setting control.
 			// An empty value makes Post return null.
