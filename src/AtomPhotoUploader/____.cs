@@ -58,8 +58,7 @@ namespace AtomPhotoUploader
 			Array.Copy(passB, 0, concatB, nonceB.Length + createdB.Length, passB.Length);
 			byte[] hashB = sha1.ComputeHash(concatB);
 
-			string wsseHeader = string.Format(wsseHeaderFmt, username, Convert.ToBase64String(hashB), nonce, created);
-			return wsseHeader;
+			return string.Format(wsseHeaderFmt, username, Convert.ToBase64String(hashB), nonce, created);
 		}
 
 		public IAsyncResult Post(XmlDocument input, string username, string password, object userdata)
@@ -88,12 +87,12 @@ namespace AtomPhotoUploader
 
 		private void PostCallback(IAsyncResult async)
 		{
-			object[] ds = async.AsyncState as object[];
-			if (ds == null)
+			object[] state = async.AsyncState as object[];
+			if (state == null)
 			{
 				throw new ArgumentNullException("AsyncState");
 			}
-			HttpWebRequest req = (HttpWebRequest)ds[0];
+			HttpWebRequest req = (HttpWebRequest)state[0];
 			HttpWebResponse res = null;
 			try
 			{
@@ -109,9 +108,9 @@ namespace AtomPhotoUploader
 			if (PostFinished != null && res != null)
 			{
 				AtomResponse response = new AtomResponse();
-				if (ds.Length > 1)
+				if (state.Length > 1)
 				{
-					response.UserData = ds[1];
+					response.UserData = state[1];
 				}
 				response.HTTPStatus = res.StatusDescription;
 				response.HTTPStatusCode = res.StatusCode;
