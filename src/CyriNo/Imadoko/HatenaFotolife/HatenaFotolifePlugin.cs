@@ -1,7 +1,6 @@
 using System;
 using CyriNo.Imadoko.Plugins;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Net;
 
 namespace CyriNo.Imadoko.HatenaFotolife
@@ -86,7 +85,7 @@ namespace CyriNo.Imadoko.HatenaFotolife
                 "</entry>"
                 );
 
-            AtomPhotoUploader.Atom atom = new global::AtomPhotoUploader.Atom(PostUri);
+            AtomPhotoUploader.Atom atom = new AtomPhotoUploader.Atom(PostUri);
 			atom.PostFinished += new AtomPhotoUploader.PostFinishedDelegate(atom_PostFinished);
 			// A response left from an earlier post must not stand for this one.
 			response = null;
@@ -195,7 +194,7 @@ namespace CyriNo.Imadoko.HatenaFotolife
         }
 
         private AtomPhotoUploader.AtomResponse response = null;
-        private void atom_PostFinished(global::AtomPhotoUploader.AtomResponse response)
+        private void atom_PostFinished(AtomPhotoUploader.AtomResponse response)
         {
             // Keeps the latest response for PostPicture to read after its wait loop ends.
             this.response = response;
